@@ -12,7 +12,7 @@ namespace SyneRa
 {
     internal static class Program
     {
-        private const string launcherUrl = "https://downloads.example/file/gameBuild/release/launcher/game-launcher-latest.zip";
+        private static readonly string launcherUrl = Environment.GetEnvironmentVariable("LAUNCHER_URL") ?? "https://downloads.example/file/gameBuild/release/launcher/game-launcher-latest.zip";
 
         static async Task<int> Main(string[] args)
         {
