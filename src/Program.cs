@@ -16,6 +16,7 @@ namespace SyneRa
 
         static async Task<int> Main(string[] args)
         {
+            string zipLocation = null;
             try
             {
                 Console.WriteLine(@"  _____     __      _______ _____  ____  
@@ -59,7 +60,7 @@ namespace SyneRa
                 
                 Console.WriteLine("\nDownloading new launcher...");
                 
-                var zipLocation = Path.Combine(Path.GetTempPath(), Path.GetTempFileName());
+                zipLocation = Path.Combine(Path.GetTempPath(), Path.GetTempFileName());
                 
                 using (var client = new WebClient())
                 {
@@ -119,6 +120,13 @@ namespace SyneRa
                 Console.WriteLine($"Unexpected error occurred during update.\nException is as follows:\n{ex}\nPress any key to close.");
                 Console.ReadKey();
                 return 3;
+            }
+            finally
+            {
+                if (zipLocation != null)
+                {
+                    File.Delete(zipLocation);
+                }
             }
         }
 
