@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using IWshRuntimeLibrary;
-using Microsoft.CSharp.RuntimeBinder;
 
 namespace SyneRa
 {
