@@ -37,7 +37,7 @@ namespace SyneRa
                     targetDirectory = args[0];
                 }
 
-                var launcherExecutable = Path.Combine(targetDirectory, $"ElvanexLauncher.exe");
+                var launcherExecutable = Path.Combine(targetDirectory, "ElvanexLauncher.exe");
                 Console.WriteLine("Waiting for launcher to close...\n");
 
                 while (!HasUnityProcessShutdown(targetDirectory))
