@@ -59,7 +59,7 @@ namespace SyneRa
                 
                 Console.WriteLine("\nDownloading new launcher...");
                 
-                zipLocation = Path.Combine(Path.GetTempPath(), Path.GetTempFileName());
+                zipLocation = Path.GetTempFileName();
                 
                 using (var client = new WebClient())
                 {
